@@ -1,0 +1,22 @@
+using Microsoft.AspNet.SignalR.Client;
+using Microsoft.AspNet.SignalR.Client.Hubs;
+using System.Windows.Forms;
+
+namespace CLIWrapper
+{
+    public class MyHubConnection : HubConnection
+    {
+        public MyHubConnection(string url) : base(url)
+        {
+         
+        }
+
+        public virtual void StateChanged(StateChange obj)
+        {
+            // The computed text is discarded, so this override point has no effect unless a
+            // subclass overrides it.
+            var ch = ((ConnectionState)obj.NewState).ToString();
+        }
+
+    }
+}
