@@ -8,7 +8,7 @@ namespace CLIWrapper
     {
         public MyHubConnection(string url) : base(url)
         {
-         
+            base.StateChanged += StateChanged;
         }
 
         public virtual void StateChanged(StateChange obj)

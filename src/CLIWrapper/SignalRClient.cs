@@ -15,6 +15,7 @@ namespace CLIWrapper
         public HubConnection m_hubConnection = null;
         public IHubProxy m_hubProxy = null;
         public string m_url;
+        public ShowHubMessageDelegate m_showHubMessage = null;
 
         public string ENVOI_MESSAGE_A_TOUS_LES_AUTRES;
         public string ENVOI_MESSAGE_A_IDENTIFIANT;
@@ -37,6 +38,7 @@ namespace CLIWrapper
         public SignalRClient(string baseUrl)
         {
             m_url = baseUrl;
+            b.ModuleUninitializer._ModuleUninitializer.AddHandler(delegate { Disconnect(); });
 
             ENVOI_MESSAGE_A_TOUS_LES_AUTRES = "SendMessageToOthers";
             ENVOI_MESSAGE_A_IDENTIFIANT = "SendMessageToSpecificClient";
@@ -79,6 +81,17 @@ namespace CLIWrapper
             }
             catch (Exception e)
             {
+            }
+        }
+
+        /// <summary>
+        /// Hands each string that the hub broadcasts to the caller's delegate, if one is set.
+        /// </summary>
+        private void ShowHubMessage(string data)
+        {
+            if (m_showHubMessage != null)
+            {
+                m_showHubMessage(data);
             }
         }
 
