@@ -109,8 +109,8 @@ namespace CLIWrapper.Tests
         public void MessageToOthersReachesTheOtherClientNotTheSender()
         {
             BlockingCollection<string> toA = new BlockingCollection<string>(), toB = new BlockingCollection<string>();
-            string idA, idB;
-            SignalRClient a = Connect(toA, out idA), b = Connect(toB, out idB);
+            string idA;
+            SignalRClient a = Connect(toA, out idA), b = Connect(toB, out _);
             a.MessageToServer(a.ENVOI_MESSAGE_A_TOUS_LES_AUTRES, new[] { "hello" });
             Assert.Equal("hello", Next(toB));
             b.MessageToServer(b.ENVOI_MESSAGE_A_IDENTIFIANT, new[] { idA, "ping" });
@@ -121,8 +121,8 @@ namespace CLIWrapper.Tests
         public void DisconnectLeavesTheGroupsAtOnce()
         {
             BlockingCollection<string> toA = new BlockingCollection<string>(), toB = new BlockingCollection<string>();
-            string idA, idB;
-            SignalRClient a = Connect(toA, out idA), b = Connect(toB, out idB);
+            string idA;
+            SignalRClient a = Connect(toA, out idA), b = Connect(toB, out _);
             a.MessageToServer(a.REJOINT_GROUPE, new[] { "j4", "a" });
             Assert.True(SpinWait.SpinUntil(() => Users(b, toB, "j4").Contains(idA), 10000));
             a.Disconnect();
@@ -142,8 +142,7 @@ namespace CLIWrapper.Tests
         public void AHostThatEndsWithoutDisconnectLeavesItsGroups()
         {
             var toB = new BlockingCollection<string>();
-            string idB;
-            var b = Connect(toB, out idB);
+            var b = Connect(toB, out _);
             var example = hub.Run("Example.exe");
             string id = example.StandardOutput.ReadLine();
             example.StandardInput.WriteLine("JoinGroup j6 example");
