@@ -10,7 +10,11 @@ static class Example
         var client = SignalRClient.SignalRClient_Instance;
         client.SetURLBase(args[0]);
         client.m_showHubMessage = Console.WriteLine;
-        client.RunAsync();
+        if (!client.RunAsync())
+        {
+            Console.Error.WriteLine("No hub at " + args[0]);
+            Environment.Exit(1);
+        }
         string line;
         while ((line = Console.ReadLine()) != null)
         {

@@ -97,9 +97,9 @@ namespace CLIWrapper
 
         /// <summary>
         /// Every call builds a new connection and proxy, replacing the previous ones without
-        /// stopping them.
+        /// stopping them. Returns false, without throwing, when the connection did not start.
         /// </summary>
-        public void RunAsync()
+        public bool RunAsync()
         {
             try
             {
@@ -111,16 +111,17 @@ namespace CLIWrapper
                 m_hubProxy.On<string>("BroadcastMessage", info);
 
                 // Blocks the calling thread until the connection starts; a failure ends the method
-                // silently.
+                // with false.
                 m_hubConnection.Start().Wait();
                 // A single empty string is sent as the only argument of the request for this
                 // client's own id.
                 string[] tabc = new string[]{""};
                 MessageToServer("GetGuid", tabc);
+                return true;
             }
             catch (Exception e)
             {
-
+                return false;
             }
         }
 

@@ -69,7 +69,7 @@ namespace CLIWrapper.Tests
         SignalRClient Connect(BlockingCollection<string> received, out string id)
         {
             var client = new SignalRClient(hub.Url) { m_showHubMessage = received.Add };
-            client.RunAsync();
+            Assert.True(client.RunAsync());
             id = Next(received);
             return client;
         }
@@ -93,7 +93,7 @@ namespace CLIWrapper.Tests
             var client = new SignalRClient(CocHubFixture.FreeUrl());
             client.MessageToServer(client.QUITTE_GROUPE, new[] { "g" });
             client.Disconnect();
-            client.RunAsync();
+            Assert.False(client.RunAsync());
             Assert.Equal(ConnectionState.Disconnected, client.m_hubConnection.State);
         }
 
