@@ -38,7 +38,7 @@ namespace CLIWrapper
         public SignalRClient(string baseUrl)
         {
             m_url = baseUrl;
-            b.ModuleUninitializer._ModuleUninitializer.AddHandler(delegate { Disconnect(); });
+            ModuleUninitializer._ModuleUninitializer.AddHandler(delegate { Disconnect(); });
 
             ENVOI_MESSAGE_A_TOUS_LES_AUTRES = "SendMessageToOthers";
             ENVOI_MESSAGE_A_IDENTIFIANT = "SendMessageToSpecificClient";

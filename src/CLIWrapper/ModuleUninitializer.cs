@@ -6,7 +6,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Security;
 using System.Security.Permissions;
 
-namespace b
+namespace CLIWrapper
 {
     /// <summary>
     /// Stack of handlers that all run once when the application domain unloads or the process
