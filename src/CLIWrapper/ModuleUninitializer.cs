@@ -32,21 +32,20 @@ namespace CLIWrapper
             // lockTaken lets the finally block release the lock only if Enter actually acquired
             // it.
             bool lockTaken = false;
-            System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+            RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
-                System.Threading.Monitor.Enter(@ModuleUninitializer.@lock, ref lockTaken);
+                Monitor.Enter(@lock, ref lockTaken);
                 // Prepares the handler ahead of time so it can be run during unload without
                 // further preparation.
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate(handler);
+                RuntimeHelpers.PrepareDelegate(handler);
                 Push(handler);
             }
             finally
             {
                 if (lockTaken)
                 {
-                    System.Threading.Monitor.Exit(@ModuleUninitializer.@lock);
+                    Monitor.Exit(@lock);
                 }
             }
         }
@@ -64,11 +63,10 @@ namespace CLIWrapper
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
             bool lockTaken = false;
-            System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+            RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
-                System.Threading.Monitor.Enter(@ModuleUninitializer.@lock, ref lockTaken);
+                Monitor.Enter(@lock, ref lockTaken);
                 // Stack enumeration is last-in first-out, so the most recently added handler runs
                 // first.
                 foreach (EventHandler handler in this)
@@ -82,7 +80,7 @@ namespace CLIWrapper
             {
                 if (lockTaken)
                 {
-                    System.Threading.Monitor.Exit(@ModuleUninitializer.@lock);
+                    Monitor.Exit(@lock);
                 }
             }
         }
