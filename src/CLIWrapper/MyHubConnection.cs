@@ -15,7 +15,7 @@ namespace CLIWrapper
         {
             // The computed text is discarded, so this override point has no effect unless a
             // subclass overrides it.
-            var ch = ((ConnectionState)obj.NewState).ToString();
+            var newState = obj.NewState.ToString();
         }
 
     }
