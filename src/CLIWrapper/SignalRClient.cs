@@ -106,17 +106,15 @@ namespace CLIWrapper
 
                 m_hubConnection = new HubConnection(m_url);
                 m_hubProxy = m_hubConnection.CreateHubProxy("cochub");
-                var info = new Action<string>(ShowHubMessage);
                 // The handler must be registered before Start so early broadcasts are not missed.
-                m_hubProxy.On<string>("BroadcastMessage", info);
+                m_hubProxy.On<string>("BroadcastMessage", ShowHubMessage);
 
                 // Blocks the calling thread until the connection starts; a failure ends the method
                 // with false.
                 m_hubConnection.Start().Wait();
                 // A single empty string is sent as the only argument of the request for this
                 // client's own id.
-                string[] tabc = new string[]{""};
-                MessageToServer("GetGuid", tabc);
+                MessageToServer("GetGuid", new string[] { "" });
                 return true;
             }
             catch (Exception e)
